@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
 
 namespace ImageResolver.Views;
 
@@ -50,6 +51,16 @@ public partial class BrowserWindow : Window
       </div>
       <div class='foot'>Image Resolver · private session</div>
     </div></body></html>";
+
+    public BrowserWindow()
+    {
+        InitializeComponent();
+        // A throw-away profile of this window's own, deleted again in OnClosed.
+        _userDataFolder = Path.Combine(Path.GetTempPath(), "ImageResolver-" + Guid.NewGuid().ToString("N"));
+        Web.CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = _userDataFolder };
+        Loaded += OnLoaded;
+        Closed += OnClosed;
+    }
 
     async void OnLoaded(object sender, RoutedEventArgs e)
     {
