@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
@@ -16,9 +17,10 @@ public partial class HistoryWindow : Window
 
         _history = history;
         HistoryList.ItemsSource = _history.Records;
-        // The subscription keeps this window reachable from the shared history for as long as that
-        // collection lives.
-        _history.Records.CollectionChanged += (_, _) => Refresh();
+        // The subscription is dropped on close, so the shared history does not keep a closed window.
+        NotifyCollectionChangedEventHandler onChanged = (_, _) => Refresh();
+        _history.Records.CollectionChanged += onChanged;
+        Closed += (_, _) => _history.Records.CollectionChanged -= onChanged;
         Refresh();
     }
 
